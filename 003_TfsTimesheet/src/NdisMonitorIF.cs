@@ -1,7 +1,5 @@
 using System;
 using System.Windows.Forms;
-using NsInvokeDot;
-using NsHelperDot;
 
 namespace NdisMonitor {
 	public delegate string PrintFnType();

@@ -30,6 +30,8 @@ namespace NdisMonitor {
     }
 
     public enum EIpVersion {IP = 4, ST = 5, SIP = 6, TPIX = 7, PIP = 8, TUBA = 9}
+    public enum EIpProtocol {HOPOPT = 0, ICMP = 1, IGMP = 2, GGP = 3, IP = 4, ST = 5, TCP = 6, EGP = 8, IGP = 9, UDP = 17,
+                             IPv6 = 41, RSVP = 46, GRE = 47, ESP = 50, AH = 51, ICMPv6 = 58, OSPF = 89, SCTP = 132}
     public enum EIpTosPrecedence {Routine = 0, Priority = 1, Immediate = 2, Flash = 3, Flash_override = 4, 
                                   CRITIC_ECP = 5, Internetwork_control = 6, Network_control = 7}
 

@@ -3,7 +3,7 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using FilterWizard;
+using static NdisMonitor.FilterWizard;
 
 namespace NdisMonitor
 {

@@ -1,4 +1,8 @@
 using System;
+using Xunit;
+
+// The capture and the windows share one native capture state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NdisMonitor.Tests
 {

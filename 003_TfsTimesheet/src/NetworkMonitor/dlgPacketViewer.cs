@@ -197,7 +197,7 @@ namespace NdisMonitor
 			//Handle missing chars for last line:
 			if (chars.Length!=0)
 			{
-				int spaces = 16-(line%16);
+				int spaces = (16-(line%16))%16;
 				int codeSpaces = spaces*3;
 				if (spaces>=8) codeSpaces++;
 				for (int i = 0; i < codeSpaces; i++)

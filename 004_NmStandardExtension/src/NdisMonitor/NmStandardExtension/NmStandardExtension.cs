@@ -377,7 +377,7 @@ namespace NmStandardExtension
       {
         String s = Path.GetDirectoryName(Application.ExecutablePath);
         if(s[s.Length-1]!='\\' && s[s.Length-1]!='/')
-         s+="\\";
+         s+=Path.DirectorySeparatorChar;
         s+="StandardExtScript.cs";
         return s;
       }

@@ -159,7 +159,7 @@ namespace NdisMonitor
 			compileParams.ReferencedAssemblies.Add("System.Data.dll");
 			compileParams.ReferencedAssemblies.Add("System.Drawing.dll");
 			compileParams.ReferencedAssemblies.Add("System.Windows.Forms.dll");
-			compileParams.ReferencedAssemblies.Add("System.XML.dll");
+			compileParams.ReferencedAssemblies.Add("System.Xml.dll");
 			compileParams.ReferencedAssemblies.Add("NmExtension.dll");
 
 			CompilerResults cr = codeCompiler.CompileAssemblyFromSource(compileParams, ctrlCodePane.Text);

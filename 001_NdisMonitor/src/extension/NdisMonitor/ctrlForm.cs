@@ -31,11 +31,8 @@ namespace NdisMonitor
         private System.Windows.Forms.Panel ctrlExtPanel;
         private System.Windows.Forms.TextBox ctrlLog;
         private System.Windows.Forms.TextBox ctrlCommand;
-
-        /// <summary>
-        /// Required designer variable.
-        /// </summary>
-        private System.ComponentModel.Container components = null;
+        private System.Windows.Forms.Timer ctrlTimer;
+        private System.ComponentModel.IContainer components;
 
         // Settings, applied at the next capture start.
         public static int PacketBacklog = 64;
@@ -49,8 +46,7 @@ namespace NdisMonitor
         private Thread _thread = null;
         private ArrayList _packets = new ArrayList();
         private int _ord = 0;
-
-        private delegate void PacketHandler(IntPtr ptr);
+        private Queue _queue = Queue.Synchronized(new Queue());
 
         public ctrlForm()
         {
@@ -77,6 +73,7 @@ namespace NdisMonitor
         /// </summary>
         private void InitializeComponent()
         {
+            this.components = new System.ComponentModel.Container();
             this.ctrlMainMenu = new System.Windows.Forms.MainMenu();
             this.ctrlFileMenu = new System.Windows.Forms.MenuItem();
             this.ctrlOpenMenu = new System.Windows.Forms.MenuItem();
@@ -94,6 +91,7 @@ namespace NdisMonitor
             this.ctrlExtPanel = new System.Windows.Forms.Panel();
             this.ctrlLog = new System.Windows.Forms.TextBox();
             this.ctrlCommand = new System.Windows.Forms.TextBox();
+            this.ctrlTimer = new System.Windows.Forms.Timer(this.components);
             this.SuspendLayout();
             // 
             // ctrlMainMenu
@@ -229,6 +227,12 @@ namespace NdisMonitor
             this.ctrlCommand.Text = "";
             this.ctrlCommand.KeyDown += new System.Windows.Forms.KeyEventHandler(this.ctrlCommand_KeyDown);
             // 
+            // ctrlTimer
+            // 
+            this.ctrlTimer.Enabled = true;
+            this.ctrlTimer.Interval = 50;
+            this.ctrlTimer.Tick += new System.EventHandler(this.ctrlTimer_Tick);
+            // 
             // ctrlForm
             // 
             this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
@@ -302,6 +306,7 @@ namespace NdisMonitor
 
         private void ctrlForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            ctrlTimer.Enabled = false;
             ReleaseExtension();
             StopCapture();
         }
@@ -408,17 +413,19 @@ namespace NdisMonitor
             _protList = null;
         }
 
-        // Capture thread: hands each packet to the UI thread.
+        // Capture thread: hands each packet to the UI thread, which takes them on the timer's tick
+        // (posting each one would wake Mono's message loop through a loopback socket: more frames to capture).
         protected void ReadPackets()
         {
             NdisHookStubs.NEXT_PACKET np;
             while ((np = NdisHookStubs.NEXT_PACKET.WaitFor()) != null)
-                BeginInvoke(new PacketHandler(this.OnPacket), new object[] { (IntPtr)np });
+                _queue.Enqueue((IntPtr)np);
         }
 
-        private void OnPacket(IntPtr ptr)
+        private void ctrlTimer_Tick(object sender, System.EventArgs e)
         {
-            ProcessNextPacket((NdisHookStubs.NEXT_PACKET)ptr);
+            while (_queue.Count > 0)
+                ProcessNextPacket((NdisHookStubs.NEXT_PACKET)(IntPtr)_queue.Dequeue());
         }
 
         protected void ProcessNextPacket(NdisHookStubs.NEXT_PACKET np)

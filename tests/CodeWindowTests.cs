@@ -54,8 +54,7 @@ namespace NdisMonitor.Tests
 		static NdisHookStubs.NEXT_PACKET Np(byte direction, byte[] frame)
 		{
 			MemoryStream ms = new MemoryStream();
-			BinaryWriter w = new BinaryWriter(ms);
-			w.Write(0u); w.Write((byte)0); w.Write(1u); w.Write(1u); w.Write(direction); w.Write((uint)frame.Length); w.Write(frame);
+			Frames.Record(new BinaryWriter(ms), 1, direction, frame);
 			ms.Position = 0;
 			return NdisHookStubs.NEXT_PACKET.Deserialize(new BinaryReader(ms));
 		}
@@ -133,14 +132,15 @@ namespace NdisMonitor.Tests
 		[Fact]
 		public void CompileErrorsAreListedAndLeadToTheirPlace()
 		{
-			string script = File.ReadAllText("StandardExtScript.cs").Replace("return impl( s );", "return impl( t );");
+			// A line typed in the pane ends in "\n" alone under Mono; the shipped ones in "\r\n".
+			string script = File.ReadAllText("StandardExtScript.cs").Replace("\t\treturn impl( s );", "\n\t\treturn impl( t );");
 			using (CodeWindow cw = new CodeWindow(script)) {
 				cw.Show();
 				Call(cw, "Compile");
 				ErrorsWindow errors = (ErrorsWindow)typeof(CodeWindow).GetField("_dlg", Hidden).GetValue(cw);
 				ListView list = MainWindowTests.Find<ListView>(errors, "ctrlList");
 				Assert.StartsWith("1 error(s)", MainWindowTests.Find<StatusBar>(errors, "ctrlStatusBar").Text);
-				Assert.Equal("Ln 16, Col 16", list.Items[0].SubItems[1].Text);
+				Assert.Equal("Ln 17, Col 16", list.Items[0].SubItems[1].Text);
 				list.Items[0].Selected = true;
 				Call(list, "OnDoubleClick", EventArgs.Empty);
 				Assert.Equal(script.IndexOf("impl( t )") + 6, MainWindowTests.Find<TextBox>(cw, "ctrlCodePane").SelectionStart);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 // The capture and the windows share one native capture state.
@@ -33,6 +34,13 @@ namespace NdisMonitor.Tests
 			u[0] = (byte)(srcPort >> 8); u[1] = (byte)srcPort; u[2] = (byte)(dstPort >> 8); u[3] = (byte)dstPort;
 			u[4] = (byte)(u.Length >> 8); u[5] = (byte)u.Length;
 			return u;
+		}
+
+		// A packet set record, as NEXT_PACKET.Serialize writes it.
+		public static void Record(BinaryWriter w, uint serial, byte direction, byte[] frame)
+		{
+			w.Write(0u); w.Write((byte)0); w.Write(1u); w.Write(serial); w.Write(direction);
+			w.Write((uint)frame.Length); w.Write(frame);
 		}
 
 		public static byte[] UdpFrame(ushort srcPort, ushort dstPort, byte[] dstIp)

@@ -49,10 +49,8 @@ namespace NdisMonitor.Tests
 		{
 			string file = Path.GetTempFileName();
 			using (BinaryWriter w = new BinaryWriter(File.Create(file)))
-				for (int i = 0; i < frames.Length; i++) {
-					w.Write(0u); w.Write((byte)0); w.Write(1u); w.Write((uint)(i + 1)); w.Write((byte)(i % 2));
-					w.Write((uint)frames[i].Length); w.Write(frames[i]);
-				}
+				for (int i = 0; i < frames.Length; i++)
+					Frames.Record(w, (uint)(i + 1), (byte)(i % 2), frames[i]);
 			return file;
 		}
 

@@ -217,14 +217,14 @@ namespace NdisMonitor
 			int pos = 0;
 			foreach (char c in txt)
 			{
-				if (c == '\r')
+				if (c == '\n')
 				{
 					line--;
 					if (line <= 0)
 						break;
 					col = err.Column;
 				}
-				else if (c != '\n')
+				else if (c != '\r')
 				{
 					col--;
 					if (col <= 0 && line == 1)

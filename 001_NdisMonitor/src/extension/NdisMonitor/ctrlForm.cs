@@ -278,6 +278,7 @@ namespace NdisMonitor
 
         private void ctrlForm_Load(object sender, System.EventArgs e)
         {
+            // Extensions: the public classes of the program folder's assemblies that implement INmExtension and carry ExtensionAttribute.
             foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(ctrlForm).Assembly.Location), "*.dll"))
             {
                 try
@@ -296,6 +297,7 @@ namespace NdisMonitor
             }
 
             StartCapture();
+            // "Standard" first, else the last one found.
             foreach (MenuItem mi in ctrlExtensionsMenu.MenuItems)
                 if (mi.Text == "Standard" || mi.Index == ctrlExtensionsMenu.MenuItems.Count - 1)
                 {
@@ -320,7 +322,7 @@ namespace NdisMonitor
             _ext = (INmExtension)Activator.CreateInstance((Type)_extensions[mi.Index]);
             ((Control)_ext).Dock = DockStyle.Fill;
             ctrlExtPanel.Controls.Add((Control)_ext);
-            if (ctrlStopBtn.Enabled)
+            if (ctrlStopBtn.Enabled) // shown while started; toolbar Stop hides it
                 ShowExtension();
         }
 

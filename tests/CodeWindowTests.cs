@@ -123,6 +123,14 @@ namespace NdisMonitor.Tests
 				Assert.Equal(new[] {"/1", "/5"}, MainWindowTests.Find<ListView>(form, "ctrlView").Items.Cast<ListViewItem>().Select(i => i.Text));
 				MainWindowTests.Command(form, "hello");
 				Assert.Contains("Command not handled: \"hello\".", MainWindowTests.Find<TextBox>(form, "ctrlLog").Text);
+
+				// A script that throws: the packet is discarded and the exception logged.
+				object throwing = Compile(File.ReadAllText("StandardExtScript.cs").Replace("return impl( rp, np, ord, tm );", "throw new InvalidOperationException();"));
+				ext.GetType().GetField("_scriptClassObject", Hidden).SetValue(ext, throwing);
+				fn.SetValue(ext, throwing.GetType().GetMethod("ProcessNextPacket"));
+				form.OpenPacketSet(file);
+				Assert.Equal(2, MainWindowTests.Find<ListView>(form, "ctrlView").Items.Count);
+				Assert.Contains("Packet discarded...", MainWindowTests.Find<TextBox>(form, "ctrlLog").Text);
 				fn.SetValue(ext, null); // else Disposing warns about the script in a message box
 				form.Close();
 			}

@@ -63,12 +63,16 @@ namespace NdisMonitor.Tests
 			Assert.Contains("Standard extension v1.00", Log);
 			Assert.Equal(new[] {"&Code window...", "&Delete all packets"}, Menu("&Packets").MenuItems.Cast<MenuItem>().Select(mi => mi.Text));
 
+			string file = WritePacketSet(new byte[] {1, 2, 3}), saved = Path.GetTempFileName();
+			_form.OpenPacketSet(file);
 			Item(ext, "User Example").PerformClick();
+			_form.SavePacketSet(saved); // the packets Standard took went with it
+			Assert.Empty(File.ReadAllBytes(saved));
+			File.Delete(saved);
 			Assert.IsType<NmExampleExtension.NmExampleExtension>(Find<Panel>(_form, "ctrlExtPanel").Controls.Cast<Control>().Single());
 			Assert.False(Item(ext, "Standard").Checked);
 			Assert.Equal(new[] {"&Delete all packets"}, Menu("&Packets").MenuItems.Cast<MenuItem>().Select(mi => mi.Text));
 			TextBox example = Find<TextBox>(_form, "ctrlExample");
-			string file = WritePacketSet(new byte[] {1, 2, 3});
 			_form.OpenPacketSet(file);
 			File.Delete(file);
 			Item(Menu("&Packets"), "&Delete all packets").PerformClick();

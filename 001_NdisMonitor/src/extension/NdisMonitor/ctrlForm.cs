@@ -343,6 +343,7 @@ namespace NdisMonitor
             ctrlExtPanel.Controls.Remove((Control)_ext);
             ((Control)_ext).Dispose();
             _ext = null;
+            _packets.Clear();
             ctrlPacketsMenu.MenuItems.Clear();
             ctrlPacketsMenu.MenuItems.Add(ctrlDeleteAllMenu);
         }

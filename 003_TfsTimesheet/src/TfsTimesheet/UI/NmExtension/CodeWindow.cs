@@ -168,7 +168,7 @@ namespace NdisMonitor
 
 			if (_dlg != null)
 			{
-				_dlg.Close();
+				_dlg.Dispose();
 				_dlg = null;
 			}
 
@@ -204,7 +204,7 @@ namespace NdisMonitor
 		{
 			if (_dlg != null)
 			{
-				_dlg.Close();
+				_dlg.Dispose();
 				_dlg = null;
 			}
 		}

@@ -103,6 +103,7 @@ namespace NdisMonitor.Tests
 			object hex = Compile(Wizard(5, "ctrlSeq", "cafe", "ctrlIsHex", ""));
 			Assert.True(Keeps(hex, 0, new byte[] {0xCA, 0xFE}));
 			Assert.False(Keeps(hex, 0, new byte[] {0xCA, 0xFF, 0xFE}));
+			Assert.DoesNotContain("for(", Wizard(5, "ctrlSeq", "caf", "ctrlIsHex", "")); // not whole bytes: nothing pasted
 		}
 
 		[Fact]
@@ -152,6 +153,13 @@ namespace NdisMonitor.Tests
 				list.Items[0].Selected = true;
 				Call(list, "OnDoubleClick", EventArgs.Empty);
 				Assert.Equal(script.IndexOf("impl( t )") + 6, MainWindowTests.Find<TextBox>(cw, "ctrlCodePane").SelectionStart);
+
+				// More errors than the list shows at once: the last one can be scrolled to.
+				MainWindowTests.Find<TextBox>(cw, "ctrlCodePane").Text = script.Replace("impl( t );", "impl( t );" + string.Concat(Enumerable.Repeat(" t;", 40)));
+				Call(cw, "Compile");
+				list = MainWindowTests.Find<ListView>((ErrorsWindow)typeof(CodeWindow).GetField("_dlg", Hidden).GetValue(cw), "ctrlList");
+				list.Items[40].EnsureVisible();
+				Assert.True(list.ClientRectangle.Contains(list.Items[40].Bounds));
 			}
 		}
 

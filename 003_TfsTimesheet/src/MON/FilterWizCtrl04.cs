@@ -102,7 +102,7 @@ namespace NdisMonitor
 
         void IWizCtrl.Generate( System.Windows.Forms.TextBox tb )
         {
-            if ( ctrlSeq.Text.Length == 0 )
+            if ( ctrlSeq.Text.Length == 0 || ( ctrlIsHex.Checked && ctrlSeq.Text.Length % 2 != 0 ) )
                 return;
 
             String s = "";
@@ -115,7 +115,7 @@ namespace NdisMonitor
                 char ch = ctrlSeq.Text[i];
                 if ( j != 0 )
                     s += " && ";
-                s += "rp._data[i+" + j + "] == '" + ch + "'";
+                s += "rp._data[i+" + j + "] == '" + ( ch == '\'' || ch == '\\' ? "\\" : "" ) + ch + "'";
                 j++;
             }
             }

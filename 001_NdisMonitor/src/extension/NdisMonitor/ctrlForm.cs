@@ -330,7 +330,8 @@ namespace NdisMonitor
         {
             ctrlPacketsMenu.MenuItems.Clear();
             ctrlPacketsMenu.MenuItems.Add(ctrlDeleteAllMenu);
-            _ext.Showing(new LogFn(this.Log), _protList, ctrlPacketsMenu);
+            if (_ext != null)
+                _ext.Showing(new LogFn(this.Log), _protList, ctrlPacketsMenu);
         }
 
         protected void ReleaseExtension()
@@ -350,7 +351,8 @@ namespace NdisMonitor
 
         private void ctrlDeleteAllMenu_Click(object sender, System.EventArgs e)
         {
-            _ext.DeleteAllPackets();
+            if (_ext != null)
+                _ext.DeleteAllPackets();
             _packets.Clear();
         }
 
@@ -359,7 +361,7 @@ namespace NdisMonitor
             if (e.KeyCode == Keys.Enter)
             {
                 e.Handled = true;
-                if (!_ext.UserCommand(ctrlCommand.Text))
+                if (_ext == null || !_ext.UserCommand(ctrlCommand.Text))
                     Log("Command not handled: \"" + ctrlCommand.Text + "\".");
                 ctrlCommand.Text = "";
             }
@@ -374,7 +376,8 @@ namespace NdisMonitor
             }
             else if (e.Button == ctrlStopBtn)
             {
-                _ext.Hiding();
+                if (_ext != null)
+                    _ext.Hiding();
                 StopCapture();
             }
             ctrlStartBtn.Enabled = (e.Button == ctrlStopBtn);
@@ -436,7 +439,7 @@ namespace NdisMonitor
             RawPacket rp = EthernetPacket.GET(np._data);
             if (rp == null)
                 rp = new RawPacket(np._data);
-            if (_ext.ProcessNextPacket(rp, np, ++_ord, DateTime.Now))
+            if (_ext != null && _ext.ProcessNextPacket(rp, np, ++_ord, DateTime.Now))
                 _packets.Add(np);
             np.Destroy();
         }

@@ -169,6 +169,7 @@ namespace NmStandardExtension
           _scriptUserCommandFn = _scriptClassType.GetMethod("UserCommand");
         }
       }
+      codeWindow.Dispose();
       SaveScriptText();
     }
 
@@ -332,6 +333,7 @@ namespace NmStandardExtension
 
         dlgPacketViewer viewer = new dlgPacketViewer(lviData._rp,new dlgPacketViewer.GetPrevOrNextPacketDelegate(GetPrevOrNextPacket));
         viewer.ShowDialog();
+        viewer.Dispose();
       }
     }
 
@@ -389,7 +391,7 @@ namespace NmStandardExtension
       StreamReader sr = null;
       try
       {
-        sr = new  StreamReader (ScriptFileName, Encoding.ASCII);
+        sr = new  StreamReader (ScriptFileName, Encoding.UTF8);
         _scriptText = sr.ReadToEnd();
       }
       catch {}
@@ -405,10 +407,13 @@ namespace NmStandardExtension
       StreamWriter sw = null;
       try
       {
-        sw = new  System.IO.StreamWriter (ScriptFileName, false, Encoding.ASCII);
+        sw = new  System.IO.StreamWriter (ScriptFileName, false, Encoding.UTF8);
         sw.Write(_scriptText);
       }
-      catch {}
+      catch(Exception ex)
+      {
+        _logFn("Cannot save the script \"" + ScriptFileName + "\": " + ex.Message);
+      }
       finally
       {
         if(sw!=null)

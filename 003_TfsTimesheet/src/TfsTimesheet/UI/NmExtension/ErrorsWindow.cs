@@ -88,7 +88,7 @@ namespace NdisMonitor
 			this.ctrlList.Location = new System.Drawing.Point(0, 0);
 			this.ctrlList.MultiSelect = false;
 			this.ctrlList.Name = "ctrlList";
-			this.ctrlList.Scrollable = false;
+			this.ctrlList.Scrollable = true;
 			this.ctrlList.Size = new System.Drawing.Size(488, 251);
 			this.ctrlList.SmallImageList = this.ilListViewImages;
 			this.ctrlList.TabIndex = 2;

@@ -169,6 +169,7 @@ namespace NdisMonitor
 				FilterWizard dlg = new FilterWizard();
 				dlg.SetInfo(info, tb);
 				dlg.ShowDialog();
+				dlg.Dispose();
 			}
 		}
 

@@ -92,8 +92,7 @@ namespace NdisMonitor {
 
         public static NetProt_IP GET(RawPacket rawPacket, Ethernet_Base macHeader) {
             try {
-                NetProt_IP ret = new NetProt_IP(rawPacket, macHeader);
-                return ret;
+                return new NetProt_IP(rawPacket, macHeader);
             } catch {return null;}
         }
 

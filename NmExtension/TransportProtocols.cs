@@ -48,15 +48,14 @@ namespace NdisMonitor {
         protected TranProt_ICMP(RawPacket rawPacket, Packet_Part[] precParts) {
             int curEthernetOff = RawPacket.GetTotalLength(precParts, null, true);
             _type  = (EIcmpType)rawPacket._data[curEthernetOff++];
-            _code  = (byte) (rawPacket._data[curEthernetOff++]);
-            _hdrChecksum = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _code  = rawPacket._data[curEthernetOff++];
+            _hdrChecksum = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
             _length = 4; 
         }
 
         public static TranProt_ICMP GET(RawPacket rawPacket, Packet_Part[] precParts) {
            try {
-               TranProt_ICMP ret = new TranProt_ICMP(rawPacket, precParts);
-               return ret;
+               return new TranProt_ICMP(rawPacket, precParts);
             } catch {return null;}
         }
     }
@@ -84,8 +83,8 @@ namespace NdisMonitor {
 
         protected TranProt_TCP(RawPacket rawPacket, Packet_Part[] precParts) {
             int curEthernetOff = RawPacket.GetTotalLength(precParts, null, true);
-            _srcPort = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _dstPort = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _srcPort = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _dstPort = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
             _sequenceNum = RawPacket.ReadUInt32(rawPacket._data, curEthernetOff); curEthernetOff+=4;
             _ackNum = RawPacket.ReadUInt32(rawPacket._data, curEthernetOff); curEthernetOff+=4;
             int s = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
@@ -100,16 +99,15 @@ namespace NdisMonitor {
             _controlRST = (((s >> 2) & 0x01) != 0);
             _controlSYN = (((s >> 1) & 0x01) != 0);
             _controlFIN = (((s >> 0) & 0x01) != 0);
-            _window = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _checkSum = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _urgentPtr = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _window = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _checkSum = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _urgentPtr = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
             _length = _dataOff * 4;
         }
 
         public static TranProt_TCP GET(RawPacket rawPacket, Packet_Part[] precParts) {
            try {
-               TranProt_TCP ret = new TranProt_TCP(rawPacket, precParts);
-               return ret;
+               return new TranProt_TCP(rawPacket, precParts);
             } catch {return null;}
         }
     }
@@ -123,17 +121,16 @@ namespace NdisMonitor {
 
         protected TranProt_UDP(RawPacket rawPacket, Packet_Part[] precParts) {
             int curEthernetOff = RawPacket.GetTotalLength(precParts, null, true);
-            _srcPort = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _dstPort = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _packetLength = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
-            _checkSum = (ushort) RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _srcPort = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _dstPort = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _packetLength = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
+            _checkSum = RawPacket.ReadUInt16(rawPacket._data, curEthernetOff); curEthernetOff+=2;
             _length = 8;
         }
 
         public static TranProt_UDP GET(RawPacket rawPacket, Packet_Part[] precParts) {
            try {
-               TranProt_UDP ret = new TranProt_UDP(rawPacket, precParts);
-               return ret;
+               return new TranProt_UDP(rawPacket, precParts);
             } catch {return null;}
         }
     }

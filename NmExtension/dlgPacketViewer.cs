@@ -266,7 +266,7 @@ namespace NdisMonitor
 			fmt.dwMask = RichTextBox_Interop.CFM_COLOR | RichTextBox_Interop.CFM_BACKCOLOR;
 			fmt.crTextColor = ColorTranslator.ToOle(clrFore);
 			fmt.crBackColor = ColorTranslator.ToOle(clrBack);
-			RichTextBox_Interop.CHARFORMAT2_Funcs.SendMessageA(this.ctrlHexView.Handle, RichTextBox_Interop.EM_SETCHARFORMAT, (uint)RichTextBox_Interop.SCF_SELECTION, ref fmt);
+			RichTextBox_Interop.CHARFORMAT2_Funcs.SendMessageA(this.ctrlHexView.Handle, RichTextBox_Interop.EM_SETCHARFORMAT, RichTextBox_Interop.SCF_SELECTION, ref fmt);
 		}
 
 		protected void HighlightText(int selStartX, int selStartY, int len, Color clrFore, Color clrBack)

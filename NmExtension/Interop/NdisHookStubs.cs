@@ -45,7 +45,7 @@ namespace NdisMonitor
 				uint dwDataLen = (uint)Marshal.ReadInt32(_ptr, 12);
 				_bDirection = Marshal.ReadByte(_ptr, 16);
 				_data = new byte[dwDataLen];
-				Marshal.Copy(new IntPtr(((IntPtr)_ptr).ToInt64()+17), _data, 0, (int)dwDataLen);
+				Marshal.Copy(new IntPtr(_ptr.ToInt64()+17), _data, 0, (int)dwDataLen);
 			}
 
 			protected NEXT_PACKET(HOOK_STATS hsStats, uint dwOpenAdapterOrdinal, uint dwPacketSerial, byte bDirection, byte[] data)
@@ -127,7 +127,7 @@ namespace NdisMonitor
 				_ptr = ptr;
 				_dwProtocolsNum = (uint)Marshal.ReadInt32(_ptr, 0);
 				_dwOpenAdaptersNum = (uint)Marshal.ReadInt32(_ptr, 4);
-				IntPtr p; long off = ((IntPtr)_ptr).ToInt64() + _sizeOfNtProtocolList;
+				IntPtr p; long off = _ptr.ToInt64() + _sizeOfNtProtocolList;
 				for (uint i = 0; i < _dwProtocolsNum; i++) {
 					p = new IntPtr(off);
 					_protocols.Add(new NT_PROTOCOL(p));
@@ -143,7 +143,7 @@ namespace NdisMonitor
 			public static NT_PROTOCOL_LIST Start(uint backLog, uint dwLtLoopbackIp, uint dwLtNatIp)
 			{
 				IntPtr p;
-				if (((IntPtr)LoadLibrary("NdisHook.dll")).ToInt64() == 0)
+				if (LoadLibrary("NdisHook.dll") == IntPtr.Zero)
 					return null;
 				else if (!NdisHookStubs.Start(backLog, dwLtLoopbackIp, dwLtNatIp, out p))
 					return null;
@@ -171,7 +171,7 @@ namespace NdisMonitor
 			{
 				_ptr = ptr;
 				_dwOrdinal = (uint)Marshal.ReadInt32(_ptr, 0);
-				_szName = Marshal.PtrToStringUni(new IntPtr(((IntPtr)_ptr).ToInt64() + 32));
+				_szName = Marshal.PtrToStringUni(new IntPtr(_ptr.ToInt64() + 32));
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace NdisMonitor
 				_ptr = ptr;
 				_dwOrdinal = (uint)Marshal.ReadInt32(_ptr, 0);
 				_dwProtocolOrd = (uint)Marshal.ReadInt32(_ptr, 4);
-				_szName = Marshal.PtrToStringUni(new IntPtr(((IntPtr)_ptr).ToInt64() + 16));
+				_szName = Marshal.PtrToStringUni(new IntPtr(_ptr.ToInt64() + 16));
 
 				adapterName = _szName;
 				RegistryKey tcpipKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");

@@ -430,12 +430,12 @@ namespace NdisMonitor
  			switch (m.Msg)
 			{
 				case 0x100: //WM_KEYDOWN
-					if (m.WParam == (IntPtr)0x72) //VK_F3
+					if (m.WParam == (IntPtr)Keys.F3)
 					{
 						PrevPacket();
 						return true;
 					}
-					else if (m.WParam == (IntPtr)0x73) //VK_F4
+					else if (m.WParam == (IntPtr)Keys.F4)
 					{
 						NextPacket();
 						return true;

@@ -165,23 +165,23 @@ namespace NdisMonitor
 			ctrlDetails.Items.Clear();
 
 			//Hex view:
-			StringBuilder sb = new StringBuilder(); int line = 0; string chars = "";
+			StringBuilder sb = new StringBuilder(); int offset = 0; string chars = "";
 			foreach (byte b in _rp._data) {
-				if ((line%16) == 0) {
+				if ((offset%16) == 0) {
 					//New line: begin.
-					if (line != 0) {
+					if (offset != 0) {
 						//New line: end of previous line.
 						sb.Append("  "+chars+" ");
 						sb.Append("\r\n");
 					}
 					//New line: begin of new line.
-					sb.Append(line.ToString("X8")+"  ");
+					sb.Append(offset.ToString("X8")+"  ");
 					chars = "";
 				}
 
 				sb.Append(b.ToString("X2"));
-				if (((line+1)%16)!=0 && line!=_rp._data.Length-1) {
-					if (((line+1)%8)==0)
+				if (((offset+1)%16)!=0 && offset!=_rp._data.Length-1) {
+					if (((offset+1)%8)==0)
 						sb.Append(" ");
 					sb.Append(" ");
 				}
@@ -191,13 +191,13 @@ namespace NdisMonitor
 					chars += ".";
 				else chars += (char)b;
 
-				line++;
+				offset++;
 			}
 
 			//Handle missing chars for last line:
 			if (chars.Length!=0)
 			{
-				int spaces = (16-(line%16))%16;
+				int spaces = (16-(offset%16))%16;
 				int codeSpaces = spaces*3;
 				if (spaces>=8) codeSpaces++;
 				for (int i = 0; i < codeSpaces; i++)
@@ -279,29 +279,29 @@ namespace NdisMonitor
 		protected void HighlightBytes(int offset, int size, Color clrFore, Color clrBack)
 		{
 			if (size == 0) return;
-			int line = offset % 16;
-			int elmt = offset / 16;
-			int startX = 10+(line*3);
-			if (line >= 8) startX++;
+			int col = offset % 16;
+			int row = offset / 16;
+			int startX = 10+(col*3);
+			if (col >= 8) startX++;
 
-			int offsetBulk = offset + size - 1;
-			int lineBulk = offsetBulk % 16;
-			int elmtBulk = offsetBulk / 16;
-			int endx = 10+(lineBulk*3);
-			if (lineBulk >= 8) endx++;
+			int lastOffset = offset + size - 1;
+			int lastCol = lastOffset % 16;
+			int lastRow = lastOffset / 16;
+			int endx = 10+(lastCol*3);
+			if (lastCol >= 8) endx++;
 
 			int len; 
-			if (elmt == elmtBulk) 
+			if (row == lastRow) 
 				len = (endx-startX+2);
 			else 
 				len = 58-startX;
-			HighlightText(startX, elmt, len, clrFore, clrBack);
+			HighlightText(startX, row, len, clrFore, clrBack);
 			
-			if (elmt != elmtBulk)
+			if (row != lastRow)
 			{
-				for (int i = elmt+1; i <= (elmtBulk-1); i++)
+				for (int i = row+1; i <= (lastRow-1); i++)
 					HighlightText(10, i, 48, clrFore, clrBack);
-				HighlightText(10, elmtBulk, endx-8, clrFore, clrBack);
+				HighlightText(10, lastRow, endx-8, clrFore, clrBack);
 			}
 		}
 

@@ -134,22 +134,22 @@ namespace NdisMonitor
 		{
 			if (_res != null)
 			{
-				int nb = (_res.Errors == null ? 0 : _res.Errors.Count);
-				int wa = 0;
-				if (nb != 0)
+				int errors = (_res.Errors == null ? 0 : _res.Errors.Count);
+				int warnings = 0;
+				if (errors != 0)
 				{
 					foreach(CompilerError err in _res.Errors)
 					{
 						if (err.IsWarning)
 						{
-							--nb;
-							++wa;
+							--errors;
+							++warnings;
 						}
 					}
 				}
-				ctrlStatusBar.Text = nb.ToString() + " error(s), " + wa.ToString() + " warning(s). Double-click on error to edit code.";
+				ctrlStatusBar.Text = errors.ToString() + " error(s), " + warnings.ToString() + " warning(s). Double-click on error to edit code.";
 
-				if (nb != 0)
+				if (errors != 0)
 				{
 					foreach(CompilerError err in _res.Errors)
 					{
@@ -163,7 +163,7 @@ namespace NdisMonitor
 					}
 				}
 
-				if (wa != 0)
+				if (warnings != 0)
 				{
 					foreach(CompilerError err in _res.Errors)
 					{

@@ -191,14 +191,14 @@ namespace NdisMonitor
 				_szName = Marshal.PtrToStringUni(new IntPtr(_ptr.ToInt64() + 16));
 
 				adapterName = _szName;
-				RegistryKey tcpipKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
-				if (tcpipKey != null)
+				RegistryKey netClassKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002BE10318}");
+				if (netClassKey != null)
 				{
 					try
 					{
-						foreach (string subKeyIdx in tcpipKey.GetSubKeyNames())
+						foreach (string subKeyIdx in netClassKey.GetSubKeyNames())
 						{
-							RegistryKey subKey = tcpipKey.OpenSubKey(subKeyIdx);
+							RegistryKey subKey = netClassKey.OpenSubKey(subKeyIdx);
 							if (subKey != null)
 							{
 								try
@@ -233,7 +233,7 @@ namespace NdisMonitor
 					}
 					finally
 					{
-						tcpipKey.Close();
+						netClassKey.Close();
 					}
 				}
 			}

@@ -8,7 +8,7 @@ using static NdisMonitor.FilterWizard;
 namespace NdisMonitor
 {
 	/// <summary>
-	/// Summary description for FilterWizard.
+	/// Summary description for FilterWizCtrl01.
 	/// </summary>
 	public class FilterWizCtrl01 : System.Windows.Forms.UserControl, IWizCtrl
 	{

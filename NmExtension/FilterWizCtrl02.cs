@@ -8,7 +8,7 @@ using static NdisMonitor.FilterWizard;
 namespace NdisMonitor
 {
 	/// <summary>
-	/// Summary description for FilterWizard.
+	/// Summary description for FilterWizCtrl02.
 	/// </summary>
 	public class FilterWizCtrl02 : System.Windows.Forms.UserControl, IWizCtrl
 	{

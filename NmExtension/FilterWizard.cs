@@ -23,10 +23,10 @@ namespace NdisMonitor
 			public string desc;
 			public string type;
 
-			internal SWizCtrl(string _desc, string _type)
+			internal SWizCtrl(string desc, string type)
 			{
-				desc = _desc;
-				type = _type;
+				this.desc = desc;
+				this.type = type;
 			}
 
 			public override string ToString()
